@@ -1,0 +1,112 @@
+using Spire.Pdf;
+using Spire.Presentation;
+
+
+namespace PdfOfficeConvert
+{
+
+    /// <summary>
+    /// Converts a presentation, or selected slides of it, to a single PDF.
+    /// </summary>
+    public class Ppt2Pdf : PdfConvert
+    {
+
+        public Ppt2Pdf(string input, string output, List<int> pages, string watermark, string password) : base(input, output, pages,
+            watermark, password, "")
+        {
+        }
+        /// <summary>
+        /// Renders each slide alone through a one-slide scratch presentation, then appends the
+        /// per-slide PDFs in order. Disposes the given presentation once all slides are rendered.
+        /// </summary>
+        public void ConvertProgress(Presentation ppt)
+        {
+            List<Stream> vStream = new List<Stream>();
+            Presentation pdfppt = new Presentation();
+            PdfUtil.InitPptFonts(pdfppt);
+            for (int i = 0; i < ppt.Slides.Count; i++)
+            {
+                // Empties the scratch deck so that each saved PDF holds exactly one slide.
+                while (pdfppt.Slides.Count > 0)
+                {
+                    pdfppt.Slides.RemoveAt(pdfppt.Slides.Count - 1);
+                }
+                pdfppt.Slides.Append(ppt.Slides[i]);
+                MemoryStream stream3 = new MemoryStream();
+                pdfppt.SaveToFile(stream3, Spire.Presentation.FileFormat.PDF);
+                // Creates a fresh stream over the bytes, starting at position 0, so it can be
+                // loaded later.
+                MemoryStream item = new MemoryStream(stream3.ToArray());
+                vStream.Add(item);
+                JxLog.LogProgress(i + 1, ppt.Slides.Count);
+            }
+            ppt.Dispose();
+
+            PdfDocument doc3 = new PdfDocument();
+            for (int j = 0; j < vStream.Count; j++)
+            {
+                PdfDocument doc2 = new PdfDocument();
+                doc2.LoadFromStream(vStream[j]);
+                doc3.AppendPage(doc2);
+            }
+            if (m_strWaterMark.Length != 0)
+            {
+                AddWaterMark(doc3, m_strWaterMark);
+            }
+            doc3.SaveToFile(m_strOutput);
+        }
+
+        /// <summary>
+        /// Returns 0 on success and -1 on any exception, logging the exception's message.
+        /// </summary>
+        public int Convert()
+        {
+            JxLog.LogPrint(JxLog.LogType.JX_DEBUG, "Convert Init");
+            try
+            {
+                Presentation pptFile = new Presentation();
+                PdfUtil.InitPptFonts(pptFile);
+                Presentation pdfppt = new Presentation();
+                PdfUtil.InitPptFonts(pdfppt);
+
+                if (m_strPassword.Length != 0)
+                {
+                    pptFile.LoadFromFile(m_strInput, Spire.Presentation.FileFormat.Auto, m_strPassword);
+
+                }
+                else
+                {
+                    pptFile.LoadFromFile(m_strInput);
+                }
+
+                if (m_vPages.Count != 0)
+                {
+                    while (pdfppt.Slides.Count > 0)
+                    {
+                        pdfppt.Slides.RemoveAt(pdfppt.Slides.Count - 1);
+                    }
+                    for (int i = 0; i < m_vPages.Count; i++)
+                    {
+                        // Page numbers are 1-based. A number outside the deck throws and ends in
+                        // -1.
+                        pdfppt.Slides.Append(pptFile.Slides[m_vPages[i] - 1]);
+                    }
+                }
+                else
+                {
+                    // With no page list, the whole loaded deck is converted.
+                    pdfppt = pptFile;
+                }
+                ConvertProgress(pdfppt);
+                JxLog.LogPrint(JxLog.LogType.JX_DEBUG, "Convert Success");
+                return 0;
+            }
+            catch (Exception e)
+            {
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                return -1;
+            }
+        }
+    }
+
+}
