@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Spire.Pdf;
-using JxLogLib;
 using static PdfOfficeConvert.PdfStamp;
 using Spire.Doc;
 using SkiaSharp;

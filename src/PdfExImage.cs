@@ -1,5 +1,4 @@
 using Spire.Doc;
-using Spire.Doc.Documents;
 using Spire.Presentation;
 using Spire.Xls;
 using System.Runtime.InteropServices;
@@ -7,7 +6,6 @@ using System.Runtime.InteropServices;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using Spire.Pdf;
 using SkiaSharp;
@@ -92,7 +90,7 @@ namespace PdfOfficeConvert
                         SKBitmap bmp = SKBitmap.Decode(imageInfo[j].Image);
                         if (markBmp != null)
                         {
-                            bmp = PdfUtil.AddImageWatermark(bmp, PdfUtil.GetTileImageWatermark(markBmp, new SKSize(bmp.Width, bmp.Height)));
+                            bmp = PdfUtil.AddImageWatermark(bmp, PdfUtil.GetTileImageWatermark(markBmp, new SKSize(bmp.Width, bmp.Height)), 0, 0);
                         }
                         if (m_bNeedMerge) 
                         {
@@ -104,8 +102,8 @@ namespace PdfOfficeConvert
                             string save = index.ToString() + "." + m_strFmt;
                             // When not merging, the output must be a directory, since each image
                             // becomes a file inside it.
-                            using var skfileStream = new SKFileWStream(Path.Combine(m_strOutput,save));
-                            bmp.Encode(skfileStream, fmt, 0);
+                            using var fileStream = new FileStream(Path.Combine(m_strOutput, save), System.IO.FileMode.Create);
+                            PdfUtil.EncodeBitmap(bmp, fileStream, fmt, 0);
                         }
 
                         bAddImage = true;
@@ -122,7 +120,7 @@ namespace PdfOfficeConvert
             if (m_vBitmaps.Count > 0)
             {
                 using var outputStream = new FileStream(m_strOutput, System.IO.FileMode.Create);
-                var outputBitmap = PdfUtil.CombineImages(m_vBitmaps);
+                var outputBitmap = PdfUtil.CombineImages(m_vBitmaps, SKColors.Transparent);
                 PdfUtil.EncodeBitmap(outputBitmap, outputStream, fmt, 0);
             }
 

@@ -1,5 +1,4 @@
 using Spire.Doc;
-using Spire.Doc.Documents;
 using Spire.Presentation;
 using Spire.Xls;
 
@@ -7,13 +6,10 @@ using Spire.Pdf;
 using Spire.Pdf.Conversion;
 using SkiaSharp;
 using System.Drawing;
-using Spire.Pdf.Lists;
 using System.Linq;
-using Spire.Pdf.Fields;
 using NPOI.Util;
 using System.IO;
 using System.Security.Policy;
-using Spire.Pdf.Bookmarks;
 using Spire.Pdf.Graphics;
 using FileFormat = Spire.Pdf.FileFormat;
 

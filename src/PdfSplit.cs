@@ -1,18 +1,14 @@
 using Spire.Doc;
-using Spire.Doc.Documents;
 using Spire.Presentation;
 using Spire.Xls;
 
 using Spire.Pdf;
 using Spire.Pdf.Conversion;
 using SkiaSharp;
-using Spire.Pdf.Lists;
 using System.Linq;
-using Spire.Pdf.Fields;
 using NPOI.Util;
 using System.IO;
 using System.Security.Policy;
-using Spire.Pdf.Bookmarks;
 using FileFormat = Spire.Pdf.FileFormat;
 
 namespace PdfOfficeConvert

@@ -130,15 +130,13 @@ namespace PdfOfficeConvert
             {
                 throw new ArgumentNullException("can't rotate watermark");
             }
-            // Horizontal wins when both flags are set; the image is then flipped horizontally
-            // only.
             if ((m_eFlip & WaterSettingFlip.Horizontal) == WaterSettingFlip.Horizontal)
             {
-                m_bmpWaterPic = PdfUtil.FilpImage(m_bmpWaterPic, x: true, y: false);
+                m_bmpWaterPic = PdfUtil.FilpImage(m_bmpWaterPic, isHorizontally: true, isVertically: false);
             }
-            else if ((m_eFlip & WaterSettingFlip.Vertical) == WaterSettingFlip.Vertical)
+            if ((m_eFlip & WaterSettingFlip.Vertical) == WaterSettingFlip.Vertical)
             {
-                m_bmpWaterPic = PdfUtil.FilpImage(m_bmpWaterPic, x: false, y: true);
+                m_bmpWaterPic = PdfUtil.FilpImage(m_bmpWaterPic, isHorizontally: false, isVertically: true);
             }
             if ((double)m_fZoom != 1.0)
             {

@@ -466,5 +466,50 @@ namespace PdfOfficeConvert
             return result;
         }
 
+        /// <summary>
+        /// 编码图像；Skia 不编码 BMP，BMP 在此写为 24 位
+        /// </summary>
+        /// <param name="bitmap"></param>
+        /// <param name="stream"></param>
+        /// <param name="format"></param>
+        /// <param name="quality"></param>
+        public static void EncodeBitmap(SKBitmap bitmap, Stream stream, SKEncodedImageFormat format, int quality = 100)
+        {
+            if (format != SKEncodedImageFormat.Bmp)
+            {
+                bitmap.Encode(stream, format, quality);
+                return;
+            }
+            using SKBitmap bgra = ConvertBitmap(bitmap, SKColorType.Bgra8888);
+            int rowSize = (bgra.Width * 3 + 3) / 4 * 4;
+            using BinaryWriter writer = new BinaryWriter(stream, Encoding.UTF8, true);
+            // BITMAPFILEHEADER and BITMAPINFOHEADER, then the rows bottom-up, each padded to 4 bytes.
+            writer.Write((byte)'B');
+            writer.Write((byte)'M');
+            writer.Write(54 + rowSize * bgra.Height);
+            writer.Write(0);
+            writer.Write(54);
+            writer.Write(40);
+            writer.Write(bgra.Width);
+            writer.Write(bgra.Height);
+            writer.Write((short)1);
+            writer.Write((short)24);
+            writer.Write(0);
+            writer.Write(rowSize * bgra.Height);
+            writer.Write(3780);
+            writer.Write(3780);
+            writer.Write(0L);
+            byte[] pixels = bgra.Bytes;
+            byte[] row = new byte[rowSize];
+            for (int y = bgra.Height - 1; y >= 0; y--)
+            {
+                for (int x = 0; x < bgra.Width; x++)
+                {
+                    Array.Copy(pixels, (y * bgra.Width + x) * 4, row, x * 3, 3);
+                }
+                writer.Write(row);
+            }
+        }
+
     }
 }

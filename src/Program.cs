@@ -97,7 +97,7 @@ namespace PdfOfficeConvert
                     break;
                 case "word2html":
                     Word2PdfHtml word2HtmlConvert = new Word2PdfHtml(opts.Input, opts.Output, iPages, opts.WaterMark, opts.Decrpty);
-                    iRet = word2HtmlConvert.Convert(FileFormat.HTML);
+                    iRet = word2HtmlConvert.Convert(FileFormat.Html);
                     break;
                 case "ppt2pdf":
                     Ppt2Pdf ppt2PdfConvert = new Ppt2Pdf(opts.Input, opts.Output, iPages, opts.WaterMark, opts.Decrpty);

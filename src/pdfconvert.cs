@@ -1,5 +1,4 @@
 using Spire.Doc;
-using Spire.Doc.Documents;
 using Spire.Presentation;
 using Spire.Xls;
 using System.Runtime.InteropServices;
@@ -7,9 +6,7 @@ using System.Runtime.InteropServices;
 using Spire.Pdf;
 using Spire.Pdf.Conversion;
 using SkiaSharp;
-using Spire.Pdf.Lists;
 using System.Linq;
-using Spire.Pdf.Fields;
 using System.Security.Policy;
 using System.Collections.Generic;
 using FileFormat = Spire.Pdf.FileFormat;
