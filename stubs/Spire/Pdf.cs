@@ -84,9 +84,19 @@ namespace Spire.Pdf
         /// <summary>A user password opens a PDF only in Import mode, so every page is imported.</summary>
         void Load(byte[] data, string? password)
         {
-            SharpDocument source = PdfReader.Open(new MemoryStream(data), password ?? "", PdfDocumentOpenMode.Import);
-            encrypted = source.SecuritySettings.IsEncrypted;
+            Import(data, password);
+            // PDFsharp forgets the encryption of a file it opened; PdfPig reads it from the trailer.
+            using (var reader = UglyToad.PdfPig.PdfDocument.Open(data, new UglyToad.PdfPig.ParsingOptions { Password = password ?? "" }))
+            {
+                encrypted = reader.IsEncrypted;
+            }
             loadPassword = password;
+        }
+
+        /// <summary>Builds the document anew from the pages of the bytes.</summary>
+        void Import(byte[] data, string? password)
+        {
+            SharpDocument source = PdfReader.Open(new MemoryStream(data), password ?? "", PdfDocumentOpenMode.Import);
             Doc = new SharpDocument();
             foreach (var page in source.Pages) Doc.AddPage(page);
             Touch();
@@ -111,7 +121,7 @@ namespace Spire.Pdf
                 var ms = new MemoryStream();
                 Doc.Save(ms, false);
                 byte[] data = ms.ToArray();
-                Load(data, null);
+                Import(data, null);
                 snapshot = data;
             }
             return snapshot;
@@ -151,8 +161,9 @@ namespace Spire.Pdf
 
         public void SaveToFile(string path, FileFormat format)
         {
-            using var file = new FileStream(path, FileMode.Create);
-            SaveToStream(file, format);
+            var ms = new MemoryStream();
+            SaveToStream(ms, format);
+            File.WriteAllBytes(path, ms.ToArray());
         }
 
         public void SaveToStream(Stream stream, FileFormat format)
@@ -282,22 +293,17 @@ namespace Spire.Pdf
 
 namespace Spire.Pdf.Graphics
 {
+    /// <summary>Page margins; the pages the program adds have none, so they are kept, not applied.</summary>
     public class PdfMargins
     {
+        internal readonly float[] Margins;
+
         public PdfMargins(float margin) : this(margin, margin, margin, margin) { }
 
         public PdfMargins(float left, float top, float right, float bottom)
         {
-            Left = left;
-            Top = top;
-            Right = right;
-            Bottom = bottom;
+            Margins = new[] { left, top, right, bottom };
         }
-
-        public float Left { get; }
-        public float Top { get; }
-        public float Right { get; }
-        public float Bottom { get; }
     }
 
     /// <summary>An image file's bytes; Width and Height are in pixels.</summary>

@@ -62,13 +62,15 @@ namespace Spire.Xls
             stream.Write(bytes, 0, bytes.Length);
         }
 
-        public void SaveToFile(string path) => SaveToFile(path, Office.Ext(path) == "xls" ? FileFormat.Version97to2003 : (FileFormat)(-1));
+        public void SaveToFile(string path) => Write(path, Office.Ext(path) == "xls");
+
+        public void SaveToFile(string path, FileFormat format) => Write(path, format == FileFormat.Version97to2003);
 
         /// <summary>With an open password the book is written as a sealed .xlsx, whatever the format.</summary>
-        public void SaveToFile(string path, FileFormat format)
+        void Write(string path, bool legacy)
         {
             if (!string.IsNullOrEmpty(OpenPassword)) File.WriteAllBytes(path, Office.Encrypt(Ooxml(), OpenPassword));
-            else File.WriteAllBytes(path, format == FileFormat.Version97to2003 ? Legacy() : Ooxml());
+            else File.WriteAllBytes(path, legacy ? Legacy() : Ooxml());
         }
 
         string NativeExt => Book is HSSFWorkbook ? "xls" : "xlsx";

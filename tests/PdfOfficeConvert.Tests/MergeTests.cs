@@ -110,6 +110,13 @@ namespace PdfOfficeConvert.Tests
         }
 
         [Fact]
+        public void RendererRefusesWhatIsNoPdf()
+        {
+            byte[] data = System.Text.Encoding.ASCII.GetBytes("no pdf here");
+            Assert.Equal("Failed to load PDF.", Assert.Throws<Exception>(() => new PdfLibH().LoadFromRaw(data, data.Length)).Message);
+        }
+
+        [Fact]
         public void ProtectedPdfNeedsItsPassword()
         {
             string locked = Fixtures.Protect(Fixtures.MakePdf(dir, "two.pdf", "First page", "Second page"), "pw");

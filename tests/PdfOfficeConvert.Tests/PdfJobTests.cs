@@ -134,6 +134,16 @@ namespace PdfOfficeConvert.Tests
         }
 
         [Fact]
+        public void PdfStampKeepsTheInputPasswordWhenItKeepsEveryPage()
+        {
+            string locked = Fixtures.Protect(ThreePages(), "open");
+            string output = Path.Combine(dir, "out.pdf");
+            Assert.Equal(0, new PdfAddStamp(locked, output, new List<int>(), "", "open", TextStamp("OK", 4)).Convert());
+            Assert.ThrowsAny<Exception>(() => Fixtures.PageTexts(output));
+            Assert.Equal(3, Fixtures.PageTexts(output, "open").Length);
+        }
+
+        [Fact]
         public void PdfStampRejectsEmptyJson()
         {
             var error = Assert.Throws<Exception>(() => new PdfAddStamp(ThreePages(), "out.pdf", new List<int>(), "", "", ""));
