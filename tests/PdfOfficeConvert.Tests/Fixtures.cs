@@ -65,6 +65,9 @@ namespace PdfOfficeConvert.Tests
             return pdf.GetPages().Select(p => p.Text).ToArray();
         }
 
+        /// <summary>True for a legacy binary (OLE2) office file.</summary>
+        public static bool IsOle2(string path) => File.ReadAllBytes(path).Take(4).SequenceEqual(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 });
+
         public static SKBitmap Solid(int width, int height, SKColor color)
         {
             var bitmap = new SKBitmap(width, height);

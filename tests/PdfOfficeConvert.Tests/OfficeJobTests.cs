@@ -69,8 +69,6 @@ namespace PdfOfficeConvert.Tests
             return locked;
         }
 
-        static bool IsOle2(string path) => File.ReadAllBytes(path).Take(4).SequenceEqual(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 });
-
         static int SlidesIn(string pptx)
         {
             using var zip = ZipFile.OpenRead(pptx);
@@ -105,7 +103,7 @@ namespace PdfOfficeConvert.Tests
         public void DocxToDocWritesALegacyFileThatWord2PdfReads()
         {
             Assert.Equal(0, OfficeToLow.DocxToDoc(Docx(), Out("three.doc")));
-            Assert.True(IsOle2(Out("three.doc")));
+            Assert.True(Fixtures.IsOle2(Out("three.doc")));
             Assert.Equal(0, new Word2PdfHtml(Out("three.doc"), Out("doc.pdf"), PdfUtil.GetPage("3"), "", "").Convert(Spire.Doc.FileFormat.PDF));
             Assert.Equal(new[] { "Page three" }, Fixtures.PageTexts(Out("doc.pdf")));
         }
@@ -127,7 +125,7 @@ namespace PdfOfficeConvert.Tests
         {
             string locked = Seal(Xlsx(), "pw");
             Assert.Equal(0, OfficeToLow.XlsxToXls(locked, Out("book.xls"), "pw"));
-            Assert.True(IsOle2(Out("book.xls")));
+            Assert.True(Fixtures.IsOle2(Out("book.xls")));
             using (var book = WorkbookFactory.Create(Out("book.xls")))
             {
                 Assert.Equal("alpha", book.GetSheetAt(0).GetRow(0).GetCell(0).StringCellValue);
@@ -150,7 +148,7 @@ namespace PdfOfficeConvert.Tests
         public void PptxToPptWritesALegacyDeckThatPpt2PdfReads()
         {
             Assert.Equal(0, OfficeToLow.PptxToPpt(Seal(Deck, "pw"), Out("deck.ppt"), "pw"));
-            Assert.True(IsOle2(Out("deck.ppt")));
+            Assert.True(Fixtures.IsOle2(Out("deck.ppt")));
             Assert.Equal(0, new Ppt2Pdf(Out("deck.ppt"), Out("ppt.pdf"), PdfUtil.GetPage("2"), "", "").Convert());
             Assert.Equal(new[] { "Slide two" }, Fixtures.PageTexts(Out("ppt.pdf")));
         }

@@ -25,8 +25,6 @@ namespace PdfOfficeConvert.Tests
             return string.Concat(archive.Entries.Where(e => e.FullName.StartsWith(prefix)).Select(e => new StreamReader(e.Open()).ReadToEnd()));
         }
 
-        static bool IsOle2(string path) => File.ReadAllBytes(path).Take(4).SequenceEqual(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 });
-
         /// <summary>The package inside a password container, or null when the password is wrong.</summary>
         static byte[]? Unseal(string path, string password)
         {
@@ -103,7 +101,7 @@ namespace PdfOfficeConvert.Tests
         public void OlderFormats()
         {
             Assert.Equal(0, Convert(Out("out.doc"), "1", FileFormat.DOC).Result);
-            Assert.True(IsOle2(Out("out.doc")));
+            Assert.True(Fixtures.IsOle2(Out("out.doc")));
 
             Assert.Equal(0, Convert(Out("out.xls"), "1-2", FileFormat.XLSX, islower: true).Result);
             using (var book = WorkbookFactory.Create(Out("out.xls")))
@@ -113,7 +111,7 @@ namespace PdfOfficeConvert.Tests
             }
 
             Assert.Equal(0, Convert(Out("out.ppt"), "2", FileFormat.PPTX, islower: true).Result);
-            Assert.True(IsOle2(Out("out.ppt")));
+            Assert.True(Fixtures.IsOle2(Out("out.ppt")));
             Assert.Contains("[jx_log]Pagenum:1", Fixtures.Capture(() => new OfficeInfo().PrintPPTInfo(Out("out.ppt"), "")).Output);
         }
     }
