@@ -1,5 +1,6 @@
 // Stand-in for the Spire libraries: the helpers their stand-in classes share. Rendering and
-// office formats hand on to LibreOffice and poppler-utils; OOXML password containers to NPOI.
+// office formats hand on to LibreOffice and poppler-utils; OOXML password containers are read by
+// NPOI and written here.
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
@@ -29,7 +30,7 @@ namespace Spire
                     if (infilter != null) args.Add("--infilter=" + infilter);
                     args.AddRange(new[] { "--convert-to", fmt, "--outdir", Path.Combine(dir, "out"), input });
                     Run("soffice", args);
-                    string output = Path.Combine(dir, "out", "in." + fmt.Split(':')[0]);
+                    string output = Path.Combine(dir, "out", "in." + fmt);
                     if (!File.Exists(output)) throw new InvalidOperationException("LibreOffice could not convert the file to " + fmt);
                     return File.ReadAllBytes(output);
                 });
