@@ -176,11 +176,41 @@ namespace Spire.Pdf
                 FileFormat.DOC => Office.Convert(pdf, "pdf", "doc", "writer_pdf_import"),
                 FileFormat.PPTX => Office.Convert(pdf, "pdf", "pptx", "impress_pdf_import"),
                 FileFormat.XLSX => ToXlsx(pdf),
-                FileFormat.HTML => Office.PdfTool(pdf, "pdftohtml", "out.html", "-s", "-noframes", "-q", "in.pdf", "out.html"),
-                _ => Office.PdfTool(pdf, "pdftocairo", "out.svg", "-svg", "in.pdf", "out.svg"),
+                FileFormat.HTML => Office.PdfTool(pdf, "pdftohtml", "out.html", "-s", "-noframes", "-dataurls", "-q", "in.pdf", "out.html"),
+                _ => Office.PdfTool(Stack(pdf), "pdftocairo", "out.svg", "-svg", "in.pdf", "out.svg"),
             };
             stream.Write(result, 0, result.Length);
             notifier?.Notify(100);
+        }
+
+        /// <summary>
+        /// The pages one under the other on one page as wide as the widest, so that pdftocairo
+        /// writes one plain SVG that browsers draw, not a set of SVG 1.2 pages.
+        /// </summary>
+        static byte[] Stack(byte[] pdf)
+        {
+            var form = XPdfForm.FromStream(new MemoryStream(pdf));
+            var places = new List<XRect>();
+            for (int n = 1; n <= form.PageCount; n++)
+            {
+                form.PageNumber = n;
+                places.Add(new XRect(0, places.Sum(r => r.Height), form.PointWidth, form.PointHeight));
+            }
+            var stacked = new SharpDocument();
+            var page = stacked.AddPage();
+            page.Width = XUnit.FromPoint(places.Max(r => r.Width));
+            page.Height = XUnit.FromPoint(places.Sum(r => r.Height));
+            using (var gfx = XGraphics.FromPdfPage(page))
+            {
+                for (int n = 1; n <= places.Count; n++)
+                {
+                    form.PageNumber = n;
+                    gfx.DrawImage(form, places[n - 1]);
+                }
+            }
+            var ms = new MemoryStream();
+            stacked.Save(ms, false);
+            return ms.ToArray();
         }
 
         /// <summary>Applies the passwords of Encrypt, or keeps the loaded file's own password.</summary>

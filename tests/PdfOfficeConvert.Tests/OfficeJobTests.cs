@@ -1,7 +1,10 @@
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 using NPOI.SS.UserModel;
+using NPOI.Util;
 using NPOI.XSSF.UserModel;
 using NPOI.XWPF.UserModel;
+using SkiaSharp;
 using Xunit;
 
 namespace PdfOfficeConvert.Tests
@@ -11,7 +14,7 @@ namespace PdfOfficeConvert.Tests
         readonly string dir = Fixtures.TempDir();
         static readonly string Deck = Path.Combine(AppContext.BaseDirectory, "data", "deck.pptx");
 
-        /// <summary>A .docx of three pages, with page breaks between them.</summary>
+        /// <summary>A .docx of three pages, with page breaks between them and a red picture on page one.</summary>
         string Docx()
         {
             var document = new XWPFDocument();
@@ -20,6 +23,11 @@ namespace PdfOfficeConvert.Tests
             {
                 var run = document.CreateParagraph().CreateRun();
                 run.SetText(pages[i]);
+                if (i == 0)
+                {
+                    using var red = File.OpenRead(Fixtures.SaveImage(Fixtures.Solid(100, 100, SKColors.Red), dir, "red.png", SKEncodedImageFormat.Png));
+                    run.AddPicture(red, (int)NPOI.XWPF.UserModel.PictureType.PNG, "red.png", Units.ToEMU(100), Units.ToEMU(100));
+                }
                 if (i < pages.Length - 1) run.AddBreak(BreakType.PAGE);
             }
             return Save(document.Write, "three.docx");
@@ -97,6 +105,9 @@ namespace PdfOfficeConvert.Tests
             Assert.Contains("Page&#160;one", html.Replace("Page one", "Page&#160;one"));
             Assert.Contains("Page&#160;three", html.Replace("Page three", "Page&#160;three"));
             Assert.DoesNotContain("two", html);
+            var images = Regex.Matches(html, "<img [^>]*>");
+            Assert.NotEmpty(images);
+            Assert.All(images, image => Assert.Contains("src=\"data:", image.Value));
         }
 
         [Fact]

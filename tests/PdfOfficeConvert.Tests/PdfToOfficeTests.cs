@@ -75,9 +75,8 @@ namespace PdfOfficeConvert.Tests
         {
             Assert.Equal(0, Convert(Out("out.html"), "1,3", FileFormat.SVG).Result);
             string svg = File.ReadAllText(Out("out.html"));
-            var pages = Regex.Matches(svg, "<page>(.*?)</page>", RegexOptions.Singleline);
-            Assert.Equal(2, pages.Count);
-            Assert.All(pages, page => Assert.Contains("#glyph", page.Value));
+            Assert.DoesNotContain("<pageSet>", svg);
+            Assert.Equal("1584", Regex.Match(svg, "<svg [^>]*height=\"([0-9.]+)pt\"").Groups[1].Value);
         }
 
         [Fact]
