@@ -25,7 +25,7 @@ namespace PdfOfficeConvert
             List<Stream> streams = new List<Stream>();
             for (int i = 0; i < workbook.Worksheets.Count; i++)
             {
-                Workbook workbook2 = new Workbook();
+                using Workbook workbook2 = new Workbook();
                 workbook2.Worksheets.Clear();
                 // Clearing first leaves the copied sheet as the only sheet, so each saved PDF
                 // holds just that one worksheet.
@@ -42,16 +42,21 @@ namespace PdfOfficeConvert
             }
             workbook.Dispose();
             PdfDocument pdfDocument = new PdfDocument();
+            List<PdfDocument> sheets = new List<PdfDocument>();
             for (int index = 0; index < streams.Count; ++index)
             {
                 PdfDocument from = new PdfDocument();
                 from.LoadFromStream(streams[index]);
                 pdfDocument.AppendPage(from);
+                sheets.Add(from);
             }
             // An empty watermark string means no watermark is drawn.
             if (m_strWaterMark.Length > 0)
                 PdfConvert.AddWaterMark(pdfDocument, m_strWaterMark);
             pdfDocument.SaveToFile(this.m_strOutput);
+            // The per-sheet documents are released once the output that takes their pages is saved.
+            pdfDocument.Dispose();
+            sheets.ForEach(sheet => sheet.Dispose());
         }
 
         /// <summary>

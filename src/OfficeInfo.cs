@@ -90,7 +90,7 @@ namespace PdfOfficeConvert
             {
                 // An empty file cannot hold an encryption container, so it is reported directly
                 // rather than passed to NPOI.
-                Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
+                using Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
                 
                 if (stream.Length == 0)
                     throw new Exception("empty file");
@@ -105,9 +105,10 @@ namespace PdfOfficeConvert
                     NPOI.XWPF.UserModel.XWPFDocument doc = new NPOI.XWPF.UserModel.XWPFDocument(decryptor.GetDataStream(fileSystem));
                     MemoryStream memoryStream = new MemoryStream();
                     // The decrypted document is written back to memory so Spire.Doc can load it
-                    // without the password.
+                    // without the password. Write closes the stream and leaves it at its end, so
+                    // its bytes are handed on in a fresh stream positioned at 0.
                     doc.Write(memoryStream);
-                    return new Document(memoryStream);
+                    return new Document(new MemoryStream(memoryStream.ToArray()));
                 }
                 else
                 {

@@ -94,6 +94,9 @@ namespace PdfOfficeConvert
             {
                 //pdf对象
                 Spire.Pdf.PdfDocument document = new Spire.Pdf.PdfDocument();
+                // The loaded document is released when the conversion ends, also when document is
+                // replaced by a selection of its pages or an error is thrown.
+                using Spire.Pdf.PdfDocument loaded = document;
                 // An empty password loads the file without one; a non-empty password is passed to
                 // the decryptor as given.
                 if (m_strPassword.Length > 0)
@@ -132,6 +135,7 @@ namespace PdfOfficeConvert
                 JxLog.LogProgress(2, 4);
                 //输出文件
                 document.SaveToFile(m_strOutput);
+                document.Dispose();
                 JxLog.LogProgress(4, 4);
 
                 //输出结果

@@ -90,7 +90,9 @@ namespace PdfOfficeConvert
                         SKBitmap bmp = SKBitmap.Decode(imageInfo[j].Image);
                         if (markBmp != null)
                         {
-                            bmp = PdfUtil.AddImageWatermark(bmp, PdfUtil.GetTileImageWatermark(markBmp, new SKSize(bmp.Width, bmp.Height)), 0, 0);
+                            using SKBitmap decoded = bmp;
+                            using SKBitmap tile = PdfUtil.GetTileImageWatermark(markBmp, new SKSize(bmp.Width, bmp.Height));
+                            bmp = PdfUtil.AddImageWatermark(bmp, tile, 0, 0);
                         }
                         if (m_bNeedMerge) 
                         {
@@ -104,6 +106,7 @@ namespace PdfOfficeConvert
                             // becomes a file inside it.
                             using var fileStream = new FileStream(Path.Combine(m_strOutput, save), System.IO.FileMode.Create);
                             PdfUtil.EncodeBitmap(bmp, fileStream, fmt, 0);
+                            bmp.Dispose();
                         }
 
                         bAddImage = true;
@@ -138,6 +141,9 @@ namespace PdfOfficeConvert
             try
             {
                 PdfDocument pdf = new PdfDocument();
+                // The loaded document is released when the export ends, also when pdf is replaced
+                // by a selection of its pages or an error is thrown.
+                using PdfDocument loaded = pdf;
                 if (m_strPassword.Length > 0)
                 {
                     pdf.LoadFromFile(m_strInput, m_strPassword);

@@ -53,8 +53,9 @@ namespace PdfOfficeConvert
                         int first = 0;
                         int last = 0;
 
-                        int.TryParse(pageRangeItem[0], out first);
-                        int.TryParse(pageRangeItem[1], out last);
+                        // An item with a bound missing, such as "5-", or unparsable adds no page,
+                        // so it writes no file and the later items still split.
+                        bool bounds = pageRangeItem.Length > 1 && int.TryParse(pageRangeItem[0], out first) && int.TryParse(pageRangeItem[1], out last);
 
                         if (first > last)
                         {
@@ -62,7 +63,7 @@ namespace PdfOfficeConvert
                             first = last;
                             last = temp;
                         }
-                        for (int j = first; j <= last; j++)
+                        for (int j = first; bounds && j <= last; j++)
                         {
                             pages.Add(j);
                         }
@@ -143,6 +144,8 @@ namespace PdfOfficeConvert
             }
             var path = Path.Combine(m_strOutputDir, filename);
             document.SaveToFile(path, FileFormat.PDF);
+            document.Dispose();
+            pdf.Dispose();
         }
 
         public int Convert()

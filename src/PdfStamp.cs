@@ -103,9 +103,9 @@ namespace PdfOfficeConvert
         }
 
         /// <summary>
-        /// Transforms run in a fixed order: rotate, flip, zoom, then place on each page. Each step
-        /// replaces m_bmpWaterPic, so a second call applies them again to the already transformed
-        /// bitmap.
+        /// Transforms run in a fixed order: rotate, flip, zoom, then place on each page. They work
+        /// on a copy, so m_bmpWaterPic keeps the untransformed picture and a second call starts
+        /// from it again.
         /// </summary>
         public void AddStamp(PdfDocument pdfDocument)
         {
@@ -122,71 +122,80 @@ namespace PdfOfficeConvert
             {
                 return;
             }
+            SKBitmap waterPic = m_bmpWaterPic;
             if (m_iRotate != 0)
             {
-                m_bmpWaterPic = PdfUtil.Rotate(m_bmpWaterPic, m_iRotate);
+                waterPic = PdfUtil.Rotate(waterPic, m_iRotate);
             }
-            if (m_bmpWaterPic == null)
+            if (waterPic == null)
             {
                 throw new ArgumentNullException("can't rotate watermark");
             }
             if ((m_eFlip & WaterSettingFlip.Horizontal) == WaterSettingFlip.Horizontal)
             {
-                m_bmpWaterPic = PdfUtil.FilpImage(m_bmpWaterPic, isHorizontally: true, isVertically: false);
+                waterPic = PdfUtil.FilpImage(waterPic, isHorizontally: true, isVertically: false);
             }
             if ((m_eFlip & WaterSettingFlip.Vertical) == WaterSettingFlip.Vertical)
             {
-                m_bmpWaterPic = PdfUtil.FilpImage(m_bmpWaterPic, isHorizontally: false, isVertically: true);
+                waterPic = PdfUtil.FilpImage(waterPic, isHorizontally: false, isVertically: true);
             }
             if ((double)m_fZoom != 1.0)
             {
-                m_bmpWaterPic = PdfUtil.Scale(m_bmpWaterPic, m_fZoom);
+                waterPic = PdfUtil.Scale(waterPic, m_fZoom);
             }
             for (int i = 0; i < pdfDocument.Pages.Count; i++)
             {
                 PdfPageBase pdfPageBase = pdfDocument.Pages[i];
                 PointF empty;
+                SKBitmap pagePic = waterPic;
                 // Converts points to pixels at 96 dpi. For example, a 612 pt wide page becomes 816
-                // px.
+                // px. A page turned 90 or 270 degrees is shown with its width and height swapped.
                 int num = (int)(pdfPageBase.Canvas.Size.Width * 96f / 72f);
                 int num2 = (int)(pdfPageBase.Canvas.Size.Height * 96f / 72f);
+                if (pdfPageBase.Rotation == PdfPageRotateAngle.RotateAngle90 || pdfPageBase.Rotation == PdfPageRotateAngle.RotateAngle270)
+                {
+                    (num, num2) = (num2, num);
+                }
                 if (m_eLocation == WaterSettingLocation.Tiled)
                 {
                     empty = new PointF(0f, 0f);
-                    // The tiled result is written back to the field, so each following page starts
-                    // from this bitmap.
-                    m_bmpWaterPic = PdfUtil.GetTileImageWatermark(m_bmpWaterPic, new SKSize(num, num2));
+                    // Each page is tiled afresh from the stamp, to that page's own size.
+                    pagePic = PdfUtil.GetTileImageWatermark(waterPic, new SKSize(num, num2));
                 }
                 else
                 {
-                    empty = DrawPoint(new Size(m_bmpWaterPic.Width, m_bmpWaterPic.Height), new SizeF(num, num2));
+                    empty = DrawPoint(new Size(waterPic.Width, waterPic.Height), new SizeF(num, num2));
                 }
                 // Save and Restore keep the transparency and rotation changes to this page's
                 // stamp.
                 pdfPageBase.Canvas.Save();
                 pdfPageBase.Canvas.SetTransparency(m_fTransparency);
-                // Clears the page rotation and turns the canvas back by the same angle, so the
-                // stamp is drawn in the page's unrotated frame.
+                // Clears the page rotation and turns the canvas back by the same angle about the
+                // corner that was shown top left, so the stamp is drawn in the page's frame as it
+                // was shown.
                 if (pdfPageBase.Rotation != 0)
                 {
                     switch (pdfPageBase.Rotation)
                     {
                         case PdfPageRotateAngle.RotateAngle90:
                             pdfPageBase.Rotation = PdfPageRotateAngle.RotateAngle0;
+                            pdfPageBase.Canvas.TranslateTransform(0f, pdfPageBase.Canvas.Size.Height);
                             pdfPageBase.Canvas.RotateTransform(-90f);
                             break;
                         case PdfPageRotateAngle.RotateAngle180:
                             pdfPageBase.Rotation = PdfPageRotateAngle.RotateAngle0;
+                            pdfPageBase.Canvas.TranslateTransform(pdfPageBase.Canvas.Size.Width, pdfPageBase.Canvas.Size.Height);
                             pdfPageBase.Canvas.RotateTransform(-180f);
                             break;
                         case PdfPageRotateAngle.RotateAngle270:
                             pdfPageBase.Rotation = PdfPageRotateAngle.RotateAngle0;
+                            pdfPageBase.Canvas.TranslateTransform(pdfPageBase.Canvas.Size.Width, 0f);
                             pdfPageBase.Canvas.RotateTransform(-270f);
                             break;
                     }
                 }
                 MemoryStream memoryStream = new MemoryStream();
-                PdfUtil.EncodeBitmap(m_bmpWaterPic, memoryStream, SKEncodedImageFormat.Png, 0);
+                PdfUtil.EncodeBitmap(pagePic, memoryStream, SKEncodedImageFormat.Png, 0);
                 PdfImage image = PdfImage.FromStream(memoryStream);
                 // Converts pixels back to points for drawing. For example, 300 px becomes 225 pt.
                 empty.X = empty.X / 96f * 72f;

@@ -33,9 +33,12 @@ namespace PdfOfficeConvert
 
                         int a = 0;
                         int b = 0;
-                        // If an entry has no number after the dash, such as "5-", page[1] is out
-                        // of range and the whole catch returns an empty list. A part that fails to
-                        // parse counts as 0.
+                        // An entry with a number on one side of the dash only, such as "5-", is
+                        // skipped like an unparsable entry. A part that fails to parse counts as 0.
+                        if (page.Length < 2)
+                        {
+                            continue;
+                        }
                         int.TryParse(page[0], out a); int.TryParse(page[1], out b);
                         // Bounds are swapped so a reversed range still expands: "7-4" adds 4, 5,
                         // 6, 7.
@@ -317,10 +320,10 @@ namespace PdfOfficeConvert
         {
 
             // Returns null for formats Skia cannot decode, and the file is then treated as a TIFF.
-            SKCodec codec = SKCodec.Create(imagePath);
+            using SKCodec codec = SKCodec.Create(imagePath);
             if (codec == null)
             {
-                using (BitMiracle.LibTiff.Classic.Tiff tiff = BitMiracle.LibTiff.Classic.Tiff.Open(imagePath, "r"))
+                using (BitMiracle.LibTiff.Classic.Tiff tiff = BitMiracle.LibTiff.Classic.Tiff.Open(imagePath, "r") ?? throw new Exception("Failed to load image."))
                 {
                     int width = tiff.GetField(BitMiracle.LibTiff.Classic.TiffTag.IMAGEWIDTH)[0].ToInt();
                     int height = tiff.GetField(BitMiracle.LibTiff.Classic.TiffTag.IMAGELENGTH)[0].ToInt();
@@ -330,15 +333,17 @@ namespace PdfOfficeConvert
                     tiff.ReadRGBAImageOriented(width, height, raster, BitMiracle.LibTiff.Classic.Orientation.TOPLEFT);
                     SKBitmap bitmap = new SKBitmap();
                     var imageInfo = new SKImageInfo(width, height, SKColorType.Rgba8888);
-                    // The pixel buffer is allocated with AllocHGlobal and given to the bitmap;
-                    // InstallPixels is called without a release delegate.
+                    // The pixel buffer is allocated with AllocHGlobal and given to the bitmap,
+                    // which frees it when the bitmap is released.
                     IntPtr unsafePtr = Marshal.AllocHGlobal(raster.Length * 4);
                     Marshal.Copy(raster, 0, unsafePtr, raster.Length);
-                    bitmap.InstallPixels(imageInfo, unsafePtr);
+                    bitmap.InstallPixels(imageInfo, unsafePtr, imageInfo.RowBytes, (address, context) => Marshal.FreeHGlobal(address));
                     return bitmap;
                 }
             }
-            SKImageInfo info = codec.Info;
+            // The pixels are decoded into the bitmap's own 32-bit format, whatever the file's
+            // colour type (a grey JPEG, a 16-bit PNG).
+            SKImageInfo info = new SKImageInfo(codec.Info.Width, codec.Info.Height);
             SKBitmap src = new SKBitmap(info.Width, info.Height);
             codec.GetPixels(info, src.GetPixels());
 
@@ -369,7 +374,7 @@ namespace PdfOfficeConvert
                 default:
                     break;
             }
-            return src;
+            return src ?? throw new Exception("can't rotate image");
         }
 
         /// <summary>
@@ -413,7 +418,7 @@ namespace PdfOfficeConvert
             matrix.SetScaleTranslate(
                 isHorizontally ? -1 : 1, isVertically ? -1 : 1, // 分别用 -1 和 1 表示水平和垂直翻转
                 isHorizontally ? bitmap.Width : 0, isVertically ? bitmap.Height : 0); // 分别将图像右对齐和底对齐
-            SKCanvas canvas = new SKCanvas(result);
+            using SKCanvas canvas = new SKCanvas(result);
             canvas.Clear(SKColors.Transparent);
             canvas.SetMatrix(matrix);
             // 填充图像
@@ -461,7 +466,7 @@ namespace PdfOfficeConvert
         public static SKBitmap ConvertBitmap(SKBitmap bitmap, SKColorType type)
         {
             var result = new SKBitmap(new SKImageInfo(bitmap.Width, bitmap.Height, type));
-            var canvas = new SKCanvas(result);
+            using var canvas = new SKCanvas(result);
             canvas.DrawBitmap(bitmap, 0, 0);
             return result;
         }

@@ -37,23 +37,30 @@ namespace PdfOfficeConvert
                 // Creates a fresh stream over the bytes, starting at position 0, so it can be
                 // loaded later.
                 MemoryStream item = new MemoryStream(stream3.ToArray());
+                stream3.Dispose();
                 vStream.Add(item);
                 JxLog.LogProgress(i + 1, ppt.Slides.Count);
             }
             ppt.Dispose();
+            pdfppt.Dispose();
 
             PdfDocument doc3 = new PdfDocument();
+            List<PdfDocument> slides = new List<PdfDocument>();
             for (int j = 0; j < vStream.Count; j++)
             {
                 PdfDocument doc2 = new PdfDocument();
                 doc2.LoadFromStream(vStream[j]);
                 doc3.AppendPage(doc2);
+                slides.Add(doc2);
             }
             if (m_strWaterMark.Length != 0)
             {
                 AddWaterMark(doc3, m_strWaterMark);
             }
             doc3.SaveToFile(m_strOutput);
+            // The per-slide documents are released once the output that takes their pages is saved.
+            doc3.Dispose();
+            slides.ForEach(slide => slide.Dispose());
         }
 
         /// <summary>
@@ -64,7 +71,7 @@ namespace PdfOfficeConvert
             JxLog.LogPrint(JxLog.LogType.JX_DEBUG, "Convert Init");
             try
             {
-                Presentation pptFile = new Presentation();
+                using Presentation pptFile = new Presentation();
                 PdfUtil.InitPptFonts(pptFile);
                 Presentation pdfppt = new Presentation();
                 PdfUtil.InitPptFonts(pdfppt);
@@ -95,6 +102,7 @@ namespace PdfOfficeConvert
                 else
                 {
                     // With no page list, the whole loaded deck is converted.
+                    pdfppt.Dispose();
                     pdfppt = pptFile;
                 }
                 ConvertProgress(pdfppt);

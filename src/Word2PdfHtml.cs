@@ -48,6 +48,8 @@ namespace PdfOfficeConvert
             {
                 document1.SaveToFile(m_strOutput, Spire.Pdf.FileFormat.HTML);
             }
+            document1.Dispose();
+            doc.Dispose();
             JxLog.LogProgress(3, 3);
         }
         public int Convert(Spire.Doc.FileFormat format = Spire.Doc.FileFormat.PDF)
@@ -55,7 +57,7 @@ namespace PdfOfficeConvert
             JxLog.LogPrint(JxLog.LogType.JX_DEBUG, "Convert Init");
             try
             {
-                Document doc = OfficeInfo.OpenSpireDoc(m_strInput, m_strPassword);
+                using Document doc = OfficeInfo.OpenSpireDoc(m_strInput, m_strPassword);
                 ConvertProgress(doc, format);
             }
             catch (Exception e)

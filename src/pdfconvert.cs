@@ -96,8 +96,8 @@ namespace PdfOfficeConvert
             }
 
             // The converted bytes are saved to memory and reloaded by the matching office library,
-            // since encryption is applied there. Formats other than DOC, DOCX, PPTX and XLSX fall
-            // through this branch without writing any output file.
+            // since encryption is applied there. Formats other than DOC, DOCX, PPTX and XLSX hold
+            // no password and are written as converted.
             if (((m_strEncrypt.Length > 0) || islower) && format != FileFormat.PDF)
             {
                 MemoryStream stream = new MemoryStream();
@@ -136,6 +136,10 @@ namespace PdfOfficeConvert
                         workbook.OpenPassword = m_strEncrypt;
                     }
                     workbook.SaveToFile(m_strOutput);
+                }
+                else
+                {
+                    File.WriteAllBytes(m_strOutput, stream.ToArray());
                 }
             }
             else
@@ -320,6 +324,9 @@ namespace PdfOfficeConvert
             try
             {
                 PdfDocument pdf = new PdfDocument();
+                // The loaded document is released when the conversion ends, also when pdf is
+                // replaced by a selection of its pages.
+                using PdfDocument loaded = pdf;
                 if (m_strPassword.Length > 0)
                 {
                     pdf.LoadFromFile(m_strInput, m_strPassword);

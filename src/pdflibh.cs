@@ -69,7 +69,7 @@ namespace PdfOfficeConvert
             IntPtr imgptr;
             PDFHGetImage(m_hHandle, pageindex, out imgptr, dpi);
             var structure = Marshal.PtrToStructure<PdfImageH>(imgptr);
-            SKBitmap bmp = new SKBitmap();
+            using SKBitmap bmp = new SKBitmap();
             // The native pixels are wrapped without copying and read as BGRA with premultiplied
             // alpha, using the native row stride.
             bmp.InstallPixels(new SKImageInfo(structure.width, structure.height, SKColorType.Bgra8888, SKAlphaType.Premul), structure.data, structure.linesize);

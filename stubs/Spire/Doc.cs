@@ -9,7 +9,7 @@ namespace Spire.Doc
         public PasswordErrorException(string message) : base(message) { }
     }
 
-    public class Document
+    public class Document : IDisposable
     {
         internal static readonly List<string> FontFolders = new List<string>();
 
@@ -39,6 +39,13 @@ namespace Spire.Doc
         byte[] Pdf() => pdf ??= Office.Convert(data, ext, "pdf");
 
         public void Encrypt(string openPassword) => password = openPassword;
+
+        /// <summary>Drops the document's bytes and its rendering.</summary>
+        public void Dispose()
+        {
+            data = Array.Empty<byte>();
+            pdf = null;
+        }
 
         public void SaveToFile(string path) => File.WriteAllBytes(path, Bytes(Office.Ext(path)));
 

@@ -258,7 +258,12 @@ namespace Spire.Pdf
             return ms.ToArray();
         }
 
-        public void Dispose() { }
+        /// <summary>Releases the PDFsharp documents; a second call does nothing more.</summary>
+        public void Dispose()
+        {
+            Doc.Dispose();
+            view?.Dispose();
+        }
     }
 
     public class PdfPageCollection
@@ -417,6 +422,8 @@ namespace Spire.Pdf.Graphics
         public void RotateTransform(float angle) => Graphics.RotateTransform(angle);
 
         public void ScaleTransform(float sx, float sy) => Graphics.ScaleTransform(sx, sy);
+
+        public void TranslateTransform(float dx, float dy) => Graphics.TranslateTransform(dx, dy);
 
         public void DrawImage(PdfImage image, PointF point) => DrawImage(image, point.X, point.Y);
 

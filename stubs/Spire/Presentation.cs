@@ -88,7 +88,14 @@ namespace Spire.Presentation
             File.WriteAllBytes(path, bytes);
         }
 
-        public void Dispose() { }
+        /// <summary>Drops the deck, its slides and its rendering; a second call does nothing more.</summary>
+        public void Dispose()
+        {
+            pptx = Array.Empty<byte>();
+            Slides.List.Clear();
+            rendered?.Dispose();
+            rendered = null;
+        }
     }
 }
 

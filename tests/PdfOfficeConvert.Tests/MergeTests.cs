@@ -76,6 +76,17 @@ namespace PdfOfficeConvert.Tests
         }
 
         [Fact]
+        public void GreyJpegKeepsItsShade()
+        {
+            using var grey = new SKBitmap(new SKImageInfo(40, 40, SKColorType.Gray8));
+            grey.Erase(new SKColor(128, 128, 128));
+            var (result, _, output) = Merge("", "0", "0", Fixtures.SaveImage(grey, dir, "grey.jpg", SKEncodedImageFormat.Jpeg), "", "");
+            Assert.Equal(0, result);
+            using var page = Fixtures.Render(output);
+            Assert.All(new[] { page.GetPixel(15, 5), page.GetPixel(15, 25) }, c => Assert.InRange(c.Red, 118, 138));
+        }
+
+        [Fact]
         public void FixWidthScalesEveryPageToTheWidest()
         {
             string pdf = Fixtures.MakePdf(dir, "two.pdf", "First page", "Second page");

@@ -38,6 +38,18 @@ namespace PdfOfficeConvert.Tests
                 Assert.True(lower.Count(IsHalfGrey) > 500);
                 Assert.DoesNotContain(lower, c => c.Red < 60);
             }
+
+            // A page larger than the one before it is tiled as it would be on its own.
+            string large = Fixtures.MakePdf(dir, "large.pdf", "Page two");
+            var mixed = new PdfSharp.Pdf.PdfDocument();
+            foreach (string part in new[] { Fixtures.MakePdf(dir, "small.pdf", 200, 200, "Page one"), large })
+                foreach (var page in PdfSharp.Pdf.IO.PdfReader.Open(part, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import).Pages) mixed.AddPage(page);
+            mixed.Save(Path.Combine(dir, "mixed.pdf"));
+            Assert.Equal(0, new PdfConvert(Path.Combine(dir, "mixed.pdf"), output, new List<int>(), "CONFIDENTIAL", "", "").Convert(FileFormat.PDF));
+            Assert.Equal(0, new PdfConvert(large, Path.Combine(dir, "alone.pdf"), new List<int>(), "CONFIDENTIAL", "", "").Convert(FileFormat.PDF));
+            using var second = Fixtures.Render(output, 1);
+            using var alone = Fixtures.Render(Path.Combine(dir, "alone.pdf"));
+            Assert.Equal(alone.Bytes, second.Bytes);
         }
 
         [Fact]
@@ -70,6 +82,9 @@ namespace PdfOfficeConvert.Tests
             Assert.Equal(new[] { "Page three" }, Fixtures.PageTexts(Path.Combine(outDir, "3.pdf")));
 
             Assert.Equal(-1, new PdfSplit(ThreePages(), outDir, "4", "", "").Convert());
+            // A range with no end is passed over, and the items after it still split.
+            Assert.Equal(0, new PdfSplit(ThreePages(), outDir, "3-,2", "", "").Convert());
+            Assert.Equal(new[] { "Page two" }, Fixtures.PageTexts(Path.Combine(outDir, "2.pdf")));
         }
 
         static string TextStamp(string text, int location) =>
@@ -103,6 +118,15 @@ namespace PdfOfficeConvert.Tests
             var box = Bounds(render, Pink);
             Assert.True(box.Right > 560 && box.Bottom > 760 && box.Left > 300 && box.Top > 700, box.ToString());
             Assert.True(Bounds(render, IsHalfGrey).Top < 100);
+
+            // On a page shown turned a quarter, the stamp keeps to the corner as shown: the unturned page's top right.
+            var turned = PdfSharp.Pdf.IO.PdfReader.Open(ThreePages(), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+            turned.Pages[0].Rotate = 90;
+            turned.Save(Path.Combine(dir, "turned.pdf"));
+            Assert.Equal(0, new PdfAddStamp(Path.Combine(dir, "turned.pdf"), output, PdfUtil.GetPage("1"), "", "", TextStamp("APPROVED", 8)).Convert());
+            using var turnedRender = Fixtures.Render(output);
+            var corner = Bounds(turnedRender, Pink);
+            Assert.True(corner.Right > 560 && corner.Top < 60 && corner.Bottom - corner.Top > corner.Right - corner.Left, corner.ToString());
         }
 
         [Fact]

@@ -77,6 +77,11 @@ namespace PdfOfficeConvert.Tests
             string svg = File.ReadAllText(Out("out.html"));
             Assert.DoesNotContain("<pageSet>", svg);
             Assert.Equal("1584", Regex.Match(svg, "<svg [^>]*height=\"([0-9.]+)pt\"").Groups[1].Value);
+
+            // An output password, which SVG cannot hold, still leaves the pages written.
+            File.Delete(Out("out.html"));
+            Assert.Equal(0, Convert(Out("out.html"), "1,3", FileFormat.SVG, encrypt: "pw").Result);
+            Assert.Contains("<svg", File.ReadAllText(Out("out.html")));
         }
 
         [Fact]
