@@ -1,7 +1,5 @@
 namespace PdfOfficeConvert
 {
-    using SkiaSharp;
-    using Spire.Pdf;
     public enum WaterSettingFlip
     {
         /// <summary>
