@@ -15,8 +15,8 @@ namespace PdfOfficeConvert
             this.Output = "";
             this.PageList = "";
             this.WaterMark = "";
-            this.Decrpty = "";
-            this.Encrpty = "";
+            this.DecryptPassword = "";
+            this.EncryptPassword = "";
             this.AddOption = "";
         }
 
@@ -49,10 +49,10 @@ namespace PdfOfficeConvert
         /// Password used to open an encrypted input; left empty, files are opened without one.
         /// </summary>
         [Option('d', "decrpty", Required = false, HelpText = "Decrpty Password")]
-        public string Decrpty { get; set; }
+        public string DecryptPassword { get; set; }
 
         [Option('e', "encrpty", Required = false, HelpText = "Encrpty Password")]
-        public string Encrpty { get; set; }
+        public string EncryptPassword { get; set; }
 
         [Option('a', "addopt", Required = false, HelpText = "Add Option")]
         public string AddOption { get; set; }

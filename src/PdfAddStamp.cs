@@ -55,9 +55,9 @@ namespace PdfOfficeConvert
 
                     // Only the first pipe-separated part of path is used, and it is decoded as
                     // Base64 image bytes, not opened as a file.
-                    string iamge = PdfUtil.GetPipeString(path)[0];
+                    string image = PdfUtil.GetPipeString(path)[0];
 
-                    m_cStamp = new PdfStamp(SKBitmap.Decode(System.Convert.FromBase64String(iamge)));
+                    m_cStamp = new PdfStamp(SKBitmap.Decode(System.Convert.FromBase64String(image)));
                     m_cStamp.m_fZoom = obj.scale;
                 }
 

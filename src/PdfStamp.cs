@@ -133,11 +133,11 @@ namespace PdfOfficeConvert
             }
             if ((m_eFlip & WaterSettingFlip.Horizontal) == WaterSettingFlip.Horizontal)
             {
-                waterPic = PdfUtil.FilpImage(waterPic, isHorizontally: true, isVertically: false);
+                waterPic = PdfUtil.FlipImage(waterPic, isHorizontally: true, isVertically: false);
             }
             if ((m_eFlip & WaterSettingFlip.Vertical) == WaterSettingFlip.Vertical)
             {
-                waterPic = PdfUtil.FilpImage(waterPic, isHorizontally: false, isVertically: true);
+                waterPic = PdfUtil.FlipImage(waterPic, isHorizontally: false, isVertically: true);
             }
             if ((double)m_fZoom != 1.0)
             {

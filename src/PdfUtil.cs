@@ -351,22 +351,22 @@ namespace PdfOfficeConvert
             switch (codec.EncodedOrigin)
             {
                 case SKEncodedOrigin.TopRight:
-                    src = FilpImage(src, true, false);
+                    src = FlipImage(src, true, false);
                     break;
                 case SKEncodedOrigin.BottomRight:
                     src = Rotate(src, 180);
                     break;
                 case SKEncodedOrigin.BottomLeft:
-                    src = FilpImage(src, false, true);
+                    src = FlipImage(src, false, true);
                     break;
                 case SKEncodedOrigin.LeftTop:
-                    src = Rotate(FilpImage(src, true, false), -90);
+                    src = Rotate(FlipImage(src, true, false), -90);
                     break;
                 case SKEncodedOrigin.RightTop:
                     src = Rotate(src, 90);
                     break;
                 case SKEncodedOrigin.RightBottom:
-                    src = Rotate(FilpImage(src, true, false), 90);
+                    src = Rotate(FlipImage(src, true, false), 90);
                     break;
                 case SKEncodedOrigin.LeftBottom:
                     src = Rotate(src, -90);
@@ -410,7 +410,7 @@ namespace PdfOfficeConvert
         /// <param name="isHorizontally"></param>
         /// <param name="isVertically"></param>
         /// <returns></returns>
-        public static SKBitmap FilpImage(SKBitmap bitmap, bool isHorizontally, bool isVertically)
+        public static SKBitmap FlipImage(SKBitmap bitmap, bool isHorizontally, bool isVertically)
         {
             SKBitmap result = new SKBitmap(bitmap.Width, bitmap.Height);
             SKMatrix matrix = new SKMatrix();

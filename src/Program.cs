@@ -88,19 +88,19 @@ namespace PdfOfficeConvert
             switch (opts.Model)
             {
                 case "excel2pdf":
-                    Excel2Pdf excel2PdfConvert = new Excel2Pdf(opts.Input, opts.Output, iPages, opts.WaterMark, opts.Decrpty);
+                    Excel2Pdf excel2PdfConvert = new Excel2Pdf(opts.Input, opts.Output, iPages, opts.WaterMark, opts.DecryptPassword);
                     iRet = excel2PdfConvert.Convert();
                     break;
                 case "word2pdf":
-                    Word2PdfHtml word2PdfConvert = new Word2PdfHtml(opts.Input, opts.Output, iPages, opts.WaterMark, opts.Decrpty);
+                    Word2PdfHtml word2PdfConvert = new Word2PdfHtml(opts.Input, opts.Output, iPages, opts.WaterMark, opts.DecryptPassword);
                     iRet = word2PdfConvert.Convert(FileFormat.PDF);
                     break;
                 case "word2html":
-                    Word2PdfHtml word2HtmlConvert = new Word2PdfHtml(opts.Input, opts.Output, iPages, opts.WaterMark, opts.Decrpty);
+                    Word2PdfHtml word2HtmlConvert = new Word2PdfHtml(opts.Input, opts.Output, iPages, opts.WaterMark, opts.DecryptPassword);
                     iRet = word2HtmlConvert.Convert(FileFormat.Html);
                     break;
                 case "ppt2pdf":
-                    Ppt2Pdf ppt2PdfConvert = new Ppt2Pdf(opts.Input, opts.Output, iPages, opts.WaterMark, opts.Decrpty);
+                    Ppt2Pdf ppt2PdfConvert = new Ppt2Pdf(opts.Input, opts.Output, iPages, opts.WaterMark, opts.DecryptPassword);
                     iRet = ppt2PdfConvert.Convert();
                     break;
                 case "pdf2excel":
@@ -108,7 +108,7 @@ namespace PdfOfficeConvert
                 case "pdf2word":
                 case "pdf2pdf":
                 case "pdf2ppt":
-                    var pdfConvert = new PdfConvert(opts.Input, opts.Output, iPages, opts.WaterMark, opts.Decrpty, opts.Encrpty);
+                    var pdfConvert = new PdfConvert(opts.Input, opts.Output, iPages, opts.WaterMark, opts.DecryptPassword, opts.EncryptPassword);
                     if (opts.Model.Equals("pdf2excel"))
                     {
                         // An .xls output extension switches the Excel export to the older format.
@@ -151,19 +151,19 @@ namespace PdfOfficeConvert
                     {
                         case "excelinfo":
 
-                            iRet = officeInfo.PrintExcelInfo(opts.Input, opts.Decrpty);
+                            iRet = officeInfo.PrintExcelInfo(opts.Input, opts.DecryptPassword);
                             break;
                         case "wordinfo":
-                            iRet = officeInfo.PrintWordInfo(opts.Input, opts.Decrpty);
+                            iRet = officeInfo.PrintWordInfo(opts.Input, opts.DecryptPassword);
                             break;
                         case "pptinfo":
-                            iRet = officeInfo.PrintPPTInfo(opts.Input, opts.Decrpty);
+                            iRet = officeInfo.PrintPPTInfo(opts.Input, opts.DecryptPassword);
                             break;
                         case "exceldec":
-                            iRet = officeInfo.DecryptExcel(opts.Input, opts.Output, opts.Decrpty);
+                            iRet = officeInfo.DecryptExcel(opts.Input, opts.Output, opts.DecryptPassword);
                             break;
                         case "pptdec":
-                            iRet = officeInfo.DecryptPPT(opts.Input, opts.Output, opts.Decrpty);
+                            iRet = officeInfo.DecryptPPT(opts.Input, opts.Output, opts.DecryptPassword);
                             break;
                     }
                     break;
@@ -171,13 +171,13 @@ namespace PdfOfficeConvert
                     iRet = OfficeToLow.DocxToDoc(opts.Input, opts.Output);
                     break;
                 case "pptxtoppt":
-                    iRet = OfficeToLow.PptxToPpt(opts.Input, opts.Output, opts.Decrpty);
+                    iRet = OfficeToLow.PptxToPpt(opts.Input, opts.Output, opts.DecryptPassword);
                     break;
                 case "xlsxtoxls":
-                    iRet = OfficeToLow.XlsxToXls(opts.Input, opts.Output, opts.Decrpty);
+                    iRet = OfficeToLow.XlsxToXls(opts.Input, opts.Output, opts.DecryptPassword);
                     break;
                 case "pdfsplit":
-                    PdfSplit pdfSplit = new PdfSplit(opts.Input, opts.Output, opts.PageList, opts.WaterMark, opts.Decrpty);
+                    PdfSplit pdfSplit = new PdfSplit(opts.Input, opts.Output, opts.PageList, opts.WaterMark, opts.DecryptPassword);
                     iRet = pdfSplit.Convert();
                     break;
                 case "pdfmerge":
@@ -194,11 +194,11 @@ namespace PdfOfficeConvert
                     // If the output path is an existing directory, images are extracted into it;
                     // otherwise bImage is true.
                     bool bImage = !System.IO.Directory.Exists(opts.Output);
-                    PdfExImage pdfExImage = new PdfExImage(opts.Input, opts.Output, iPages, opts.WaterMark, opts.Decrpty, opts.Encrpty, bImage);
+                    PdfExImage pdfExImage = new PdfExImage(opts.Input, opts.Output, iPages, opts.WaterMark, opts.DecryptPassword, opts.EncryptPassword, bImage);
                     iRet = pdfExImage.Convert();
                     break;
                 case "pdfstamp":
-                    PdfAddStamp pdfStamp = new PdfAddStamp(opts.Input, opts.Output, iPages, opts.WaterMark, opts.Decrpty, opts.AddOption);
+                    PdfAddStamp pdfStamp = new PdfAddStamp(opts.Input, opts.Output, iPages, opts.WaterMark, opts.DecryptPassword, opts.AddOption);
                     iRet = pdfStamp.Convert();
                     break;
             }

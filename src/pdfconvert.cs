@@ -34,14 +34,14 @@ namespace PdfOfficeConvert
         /// pages holds 1-based page numbers; an empty list means every page. The string arguments
         /// are read with .Length, so they must be empty rather than null when unused.
         /// </summary>
-        public PdfConvert(string input, string output, List<int> pages, string watermark, string password, string encrpty)
+        public PdfConvert(string input, string output, List<int> pages, string watermark, string password, string encrypt)
         {
             m_strInput = input;
             m_strOutput = output;
             m_vPages = pages;
             m_strWaterMark = watermark;
             m_strPassword = password;
-            m_strEncrypt = encrpty;
+            m_strEncrypt = encrypt;
         }
 
         /// <summary>
