@@ -37,7 +37,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception e)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message);
                 return -1;
             }
         }
@@ -59,7 +59,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception e)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message);
                 return -1;
             }
         }
@@ -143,7 +143,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception e)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message);
                 return -1;
             }
         }
@@ -179,7 +179,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception e)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message);
                 return -1;
             }
         }
@@ -215,7 +215,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception e)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message);
                 return -1;
             }
         }

@@ -24,7 +24,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception e)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message);
                 return -1;
             }
         }
@@ -59,7 +59,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception e)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message);
                 return -1;
             }
         }
@@ -93,7 +93,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception e)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message);
                 return -1;
             }
         }

@@ -144,7 +144,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception ex)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, ex.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, ex.Message);
                 // Every failure, including a bad password or page number, is logged and reported
                 // as -1; 0 means success.
                 return -1;

@@ -112,7 +112,7 @@ namespace PdfOfficeConvert
                         bAddImage = true;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -172,7 +172,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception ex)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, ex.Message.ToString() ?? "");
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, ex.Message);
                 return -1;
             }
         }

@@ -123,7 +123,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception ex)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, ex.Message.ToString() ?? "");
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, ex.Message);
                 return -1;
             }
         }

@@ -84,7 +84,7 @@ namespace PdfOfficeConvert
                     pages.Clear();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -185,7 +185,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception ex)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, ex.Message.ToString() ?? "");
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, ex.Message);
                 return -1;
             }
         }

@@ -67,7 +67,7 @@ namespace PdfOfficeConvert
                     }
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
             return pagelist;
         }
 
@@ -146,7 +146,7 @@ namespace PdfOfficeConvert
                 tmp.Dispose();
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure returns null, so callers must check the result.
                 return null;
@@ -219,7 +219,7 @@ namespace PdfOfficeConvert
                 }
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -247,7 +247,7 @@ namespace PdfOfficeConvert
                 }
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -304,7 +304,7 @@ namespace PdfOfficeConvert
                 }
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Every failure, not only running out of memory, comes back as this one message.
                 throw new Exception("合并图片太大,内存不足!");

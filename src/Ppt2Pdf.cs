@@ -111,7 +111,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception e)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message);
                 return -1;
             }
         }

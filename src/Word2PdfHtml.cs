@@ -62,7 +62,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception e)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message.ToString());
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, e.Message);
                 // Returns -1 on any failure and 0 on success; the exception text is only logged.
                 return -1;
             }

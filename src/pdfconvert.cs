@@ -160,7 +160,7 @@ namespace PdfOfficeConvert
                             // handles the document.
                             pdf.Decrypt();//解密
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
 
                         }
@@ -357,7 +357,7 @@ namespace PdfOfficeConvert
             }
             catch (Exception ex)
             {
-                JxLog.LogPrint(JxLog.LogType.JX_FAIL, ex.Message.ToString() ?? "");
+                JxLog.LogPrint(JxLog.LogType.JX_FAIL, ex.Message);
                 return -1;
             }
         }
