@@ -25,19 +25,18 @@ namespace PdfOfficeConvert
             List<Stream> streams = new List<Stream>();
             for (int i = 0; i < workbook.Worksheets.Count; i++)
             {
-                using Workbook workbook2 = new Workbook();
-                workbook2.Worksheets.Clear();
+                using Workbook sheetWorkbook = new Workbook();
+                sheetWorkbook.Worksheets.Clear();
                 // Clearing first leaves the copied sheet as the only sheet, so each saved PDF
                 // holds just that one worksheet.
-                workbook2.CreateEmptySheet().CopyFrom(workbook.Worksheets[i]);
+                sheetWorkbook.CreateEmptySheet().CopyFrom(workbook.Worksheets[i]);
                 // Scales each sheet onto a single page instead of letting it spill across several.
-                workbook2.ConverterSetting.SheetFitToPage = true;
-                MemoryStream memoryStream1 = new MemoryStream();
-                workbook2.SaveToStream(memoryStream1, Spire.Xls.FileFormat.PDF);
+                sheetWorkbook.ConverterSetting.SheetFitToPage = true;
+                MemoryStream memoryStream = new MemoryStream();
+                sheetWorkbook.SaveToStream(memoryStream, Spire.Xls.FileFormat.PDF);
                 // Copies the bytes into a fresh stream positioned at zero, since the first
                 // stream's position sits at its end after saving.
-                MemoryStream memoryStream2 = new MemoryStream(memoryStream1.ToArray());
-                streams.Add(memoryStream2);
+                streams.Add(new MemoryStream(memoryStream.ToArray()));
                 JxLog.LogProgress(i + 1, workbook.Worksheets.Count);
             }
             workbook.Dispose();

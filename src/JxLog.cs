@@ -23,9 +23,9 @@ namespace PdfOfficeConvert
 
             // Prefix order must match the LogType enum order, since the enum value indexes this
             // array.
-            String[] pres = { "[jx fail]", "[jx waring]", "[jx_debug]", "[jx_log]" };
+            String[] prefixes = { "[jx fail]", "[jx waring]", "[jx_debug]", "[jx_log]" };
             Console.OutputEncoding = System.Text.Encoding.UTF8;
-            Console.WriteLine(pres[(int)type] + message);
+            Console.WriteLine(prefixes[(int)type] + message);
         }
 
         /// <summary>

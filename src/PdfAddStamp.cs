@@ -61,15 +61,10 @@ namespace PdfOfficeConvert
                     m_cStamp.m_fZoom = obj.scale;
                 }
 
-                int flip = obj.flip;
                 // location and flip are cast to the enums without checking, so an undefined number
                 // passes through as is.
-                WaterSettingLocation location = (WaterSettingLocation)(int)obj.location;
-                WaterSettingFlip f = (WaterSettingFlip)flip;
-
-
-                m_cStamp.m_eFlip = f;
-                m_cStamp.m_eLocation = location;
+                m_cStamp.m_eFlip = (WaterSettingFlip)(int)obj.flip;
+                m_cStamp.m_eLocation = (WaterSettingLocation)(int)obj.location;
 
                 m_cStamp.m_iRotate = obj.rotate;
                 m_cStamp.m_fTransparency = obj.transparency;

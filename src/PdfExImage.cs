@@ -101,10 +101,10 @@ namespace PdfOfficeConvert
                         }
                         else
                         {
-                            string save = index.ToString() + "." + m_strFmt;
+                            string fileName = index.ToString() + "." + m_strFmt;
                             // When not merging, the output must be a directory, since each image
                             // becomes a file inside it.
-                            using var fileStream = new FileStream(Path.Combine(m_strOutput, save), System.IO.FileMode.Create);
+                            using var fileStream = new FileStream(Path.Combine(m_strOutput, fileName), System.IO.FileMode.Create);
                             PdfUtil.EncodeBitmap(bmp, fileStream, fmt, 0);
                             bmp.Dispose();
                         }

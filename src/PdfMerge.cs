@@ -47,15 +47,12 @@ namespace PdfOfficeConvert
                 // triples of path, password and page list. A trailing incomplete triple is
                 // ignored.
                 List<string> fifoList = PdfUtil.GetPipeString(m_strInputFifo);
-                string s1 = fifoList[0].Copy();
+                m_bToPic = fifoList[0] == "1";
 
                 // 固定页面大小
-                string s2 = fifoList[1].Copy();
+                m_bFixPage = fifoList[1] == "1";
 
                 fifoList.RemoveRange(0, 2);
-
-                m_bToPic = s1 == "1";
-                m_bFixPage = s2 == "1";
 
                 for (int i = 0; i < fifoList.Count() / 3; i++)
                 {
@@ -162,8 +159,7 @@ namespace PdfOfficeConvert
                         PdfConvert.AddWaterMark(newdocument, m_strWaterMark);
                     }
                     newdocument.SaveToStream(memoryStream, FileFormat.PDF);
-                    MemoryStream tt = new MemoryStream(memoryStream.ToArray());
-                    contentStream.Add(tt);
+                    contentStream.Add(new MemoryStream(memoryStream.ToArray()));
                     memoryStream.Dispose();
                     newdocument.Dispose();
                     m_iConvertNum += 1;
@@ -193,18 +189,18 @@ namespace PdfOfficeConvert
                 {
                     PdfDocument tmpDocument = new PdfDocument();
                     float width = pdfDocument.Pages[0].Size.Width;
-                    float Height = pdfDocument.Pages[0].Size.Height;
+                    float height = pdfDocument.Pages[0].Size.Height;
                     if (pdfDocument.Pages[0].Rotation == PdfPageRotateAngle.RotateAngle90
                         || pdfDocument.Pages[0].Rotation == PdfPageRotateAngle.RotateAngle270)
                     {
                         width = pdfDocument.Pages[0].Size.Height;
-                        Height = pdfDocument.Pages[0].Size.Width;
+                        height = pdfDocument.Pages[0].Size.Width;
                     }
                     // The aspect ratio is kept. For example, with maxWidth 800, a 400 by 600 page
                     // becomes 800 by 1200.
-                    PdfPageBase pdfPageBase = tmpDocument.Pages.Add(new SizeF(maxWidth, maxWidth * Height / width), new Spire.Pdf.Graphics.PdfMargins(0)); ;
+                    PdfPageBase pdfPageBase = tmpDocument.Pages.Add(new SizeF(maxWidth, maxWidth * height / width), new Spire.Pdf.Graphics.PdfMargins(0));
                     pdfPageBase.Canvas.ScaleTransform(pdfPageBase.ActualSize.Width / width,
-                        pdfPageBase.ActualSize.Height / Height);
+                        pdfPageBase.ActualSize.Height / height);
                     PdfTemplate template = pdfDocument.Pages[0].CreateTemplate();
                     template.Draw(pdfPageBase.Canvas);
                     pdfDocument = tmpDocument;
@@ -214,7 +210,7 @@ namespace PdfOfficeConvert
                     m_iConvertNum += 1;
                     PrintProgress();
 
-                    PdfPageBase pdfPageBase = null; ;
+                    PdfPageBase pdfPageBase = null;
                     // The new page swaps width and height for rotated pages, so the rendered image
                     // fills it as displayed.
                     if (pdfDocument.Pages[0].Rotation == PdfPageRotateAngle.RotateAngle0

@@ -99,11 +99,11 @@ namespace PdfOfficeConvert
         {
             List<Stream> contentStream = new List<Stream>();
             // spire.doc保存之前导入再保存的pdf 存在书签，保存之后打印整个书签列表，会存在两倍的书签，保存之前不会出现，因此手动去掉书签
-            MemoryStream tmpms = new MemoryStream();
-            pdf.SaveToStream(tmpms, FileFormat.PDF);
+            MemoryStream savedStream = new MemoryStream();
+            pdf.SaveToStream(savedStream, FileFormat.PDF);
             // Reloading the saved copy gives a document built from the page data alone. That keeps
             // bookmarks from doubling when pages are inserted again.
-            pdf = new PdfDocument(tmpms);
+            pdf = new PdfDocument(savedStream);
             for (int i = 0; i < pdf.Pages.Count; i++)
             {
                 MemoryStream memoryStream = new MemoryStream();
@@ -115,8 +115,7 @@ namespace PdfOfficeConvert
                     PdfConvert.AddWaterMark(newdocument, m_strWaterMark);
                 }
                 newdocument.SaveToStream(memoryStream, FileFormat.PDF);
-                MemoryStream tt = new MemoryStream(memoryStream.ToArray());
-                contentStream.Add(tt);
+                contentStream.Add(new MemoryStream(memoryStream.ToArray()));
                 memoryStream.Dispose();
                 newdocument.Dispose();
                 m_iConvertNum += 1;

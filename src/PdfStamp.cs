@@ -59,9 +59,9 @@ namespace PdfOfficeConvert
         /// </summary>
         private PointF DrawPoint(Size picsize, SizeF pagesize)
         {
-            PointF result = default(PointF);
-            PointF pointF = new PointF((pagesize - (SizeF)picsize).Width, (pagesize - (SizeF)picsize).Height);
-            PointF pointF2 = new PointF(pointF.X / 2f, pointF.Y / 2f);
+            PointF result = default;
+            PointF freeSpace = new PointF((pagesize - picsize).Width, (pagesize - picsize).Height);
+            PointF halfSpace = new PointF(freeSpace.X / 2f, freeSpace.Y / 2f);
             switch (m_eLocation)
             {
                 case WaterSettingLocation.LeftTop:
@@ -70,33 +70,33 @@ namespace PdfOfficeConvert
                     break;
                 case WaterSettingLocation.Top:
                     result.Y = 0f;
-                    result.X = pointF2.X;
+                    result.X = halfSpace.X;
                     break;
                 case WaterSettingLocation.RightTop:
                     result.Y = 0f;
-                    result.X = pointF.X;
+                    result.X = freeSpace.X;
                     break;
                 case WaterSettingLocation.Left:
-                    result.Y = pointF2.Y;
+                    result.Y = halfSpace.Y;
                     result.X = 0f;
                     break;
                 case WaterSettingLocation.Center:
-                    result = pointF2;
+                    result = halfSpace;
                     break;
                 case WaterSettingLocation.Right:
-                    result.Y = pointF2.Y;
-                    result.X = pointF.X;
+                    result.Y = halfSpace.Y;
+                    result.X = freeSpace.X;
                     break;
                 case WaterSettingLocation.LeftBottom:
-                    result.Y = pointF.Y;
+                    result.Y = freeSpace.Y;
                     result.X = 0f;
                     break;
                 case WaterSettingLocation.Bottom:
-                    result.Y = pointF.Y;
-                    result.X = pointF2.X;
+                    result.Y = freeSpace.Y;
+                    result.X = halfSpace.X;
                     break;
                 case WaterSettingLocation.RightBottom:
-                    result = pointF;
+                    result = freeSpace;
                     break;
             }
             return result;
@@ -139,32 +139,32 @@ namespace PdfOfficeConvert
             {
                 waterPic = PdfUtil.FlipImage(waterPic, isHorizontally: false, isVertically: true);
             }
-            if ((double)m_fZoom != 1.0)
+            if (m_fZoom != 1f)
             {
                 waterPic = PdfUtil.Scale(waterPic, m_fZoom);
             }
             for (int i = 0; i < pdfDocument.Pages.Count; i++)
             {
                 PdfPageBase pdfPageBase = pdfDocument.Pages[i];
-                PointF empty;
+                PointF position;
                 SKBitmap pagePic = waterPic;
                 // Converts points to pixels at 96 dpi. For example, a 612 pt wide page becomes 816
                 // px. A page turned 90 or 270 degrees is shown with its width and height swapped.
-                int num = (int)(pdfPageBase.Canvas.Size.Width * 96f / 72f);
-                int num2 = (int)(pdfPageBase.Canvas.Size.Height * 96f / 72f);
+                int pageWidth = (int)(pdfPageBase.Canvas.Size.Width * 96f / 72f);
+                int pageHeight = (int)(pdfPageBase.Canvas.Size.Height * 96f / 72f);
                 if (pdfPageBase.Rotation == PdfPageRotateAngle.RotateAngle90 || pdfPageBase.Rotation == PdfPageRotateAngle.RotateAngle270)
                 {
-                    (num, num2) = (num2, num);
+                    (pageWidth, pageHeight) = (pageHeight, pageWidth);
                 }
                 if (m_eLocation == WaterSettingLocation.Tiled)
                 {
-                    empty = new PointF(0f, 0f);
+                    position = new PointF(0f, 0f);
                     // Each page is tiled afresh from the stamp, to that page's own size.
-                    pagePic = PdfUtil.GetTileImageWatermark(waterPic, new SKSize(num, num2));
+                    pagePic = PdfUtil.GetTileImageWatermark(waterPic, new SKSize(pageWidth, pageHeight));
                 }
                 else
                 {
-                    empty = DrawPoint(new Size(waterPic.Width, waterPic.Height), new SizeF(num, num2));
+                    position = DrawPoint(new Size(waterPic.Width, waterPic.Height), new SizeF(pageWidth, pageHeight));
                 }
                 // Save and Restore keep the transparency and rotation changes to this page's
                 // stamp.
@@ -198,9 +198,9 @@ namespace PdfOfficeConvert
                 PdfUtil.EncodeBitmap(pagePic, memoryStream, SKEncodedImageFormat.Png, 0);
                 PdfImage image = PdfImage.FromStream(memoryStream);
                 // Converts pixels back to points for drawing. For example, 300 px becomes 225 pt.
-                empty.X = empty.X / 96f * 72f;
-                empty.Y = empty.Y / 96f * 72f;
-                pdfPageBase.Canvas.DrawImage(image, empty);
+                position.X = position.X / 96f * 72f;
+                position.Y = position.Y / 96f * 72f;
+                pdfPageBase.Canvas.DrawImage(image, position);
                 pdfPageBase.Canvas.Restore();
             }
         }

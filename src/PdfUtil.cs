@@ -31,26 +31,26 @@ namespace PdfOfficeConvert
                     {
                         string[] page = pageranges[i].Split(new string[] { "-" }, StringSplitOptions.RemoveEmptyEntries);
 
-                        int a = 0;
-                        int b = 0;
+                        int first = 0;
+                        int last = 0;
                         // An entry with a number on one side of the dash only, such as "5-", is
                         // skipped like an unparsable entry. A part that fails to parse counts as 0.
                         if (page.Length < 2)
                         {
                             continue;
                         }
-                        int.TryParse(page[0], out a); int.TryParse(page[1], out b);
+                        int.TryParse(page[0], out first); int.TryParse(page[1], out last);
                         // Bounds are swapped so a reversed range still expands: "7-4" adds 4, 5,
                         // 6, 7.
-                        if (a > b)//a小于b
+                        if (first > last)
                         {
-                            int c = a;
-                            a = b;
-                            b = c;
+                            int temp = first;
+                            first = last;
+                            last = temp;
                         }
                         // Duplicates are kept and order follows the input, so "3,1-3" gives 3, 1,
                         // 2, 3.
-                        for (int j = a; j <= b; j++)
+                        for (int j = first; j <= last; j++)
                         {
                             pagelist.Add(j);
                         }
@@ -114,11 +114,11 @@ namespace PdfOfficeConvert
                 float dx = bmp.Width / 2f;
                 float dy = bmp.Height / 2f;
                 //旋转画布  
-                SKBitmap tmp = new SKBitmap(wid, hei, false);
-                using (SKCanvas c = new SKCanvas(tmp))
+                SKBitmap padded = new SKBitmap(wid, hei, false);
+                using (SKCanvas paddedCanvas = new SKCanvas(padded))
                 {
-                    c.Clear(SKColors.Transparent);
-                    c.DrawBitmap(bmp, 1, 1, null);
+                    paddedCanvas.Clear(SKColors.Transparent);
+                    paddedCanvas.DrawBitmap(bmp, 1, 1, null);
                 }
 
                 // Rotation is about the centre of the original image, not the centre of the padded
@@ -141,9 +141,9 @@ namespace PdfOfficeConvert
                     SKPaint paint = new SKPaint();
                     paint.IsAntialias = true; // 设置抗锯齿让原本模糊图片变更加清晰
                     paint.FilterQuality = SKFilterQuality.High;// 设置高质量
-                    canvas.DrawBitmap(tmp, 0, 0, paint);
+                    canvas.DrawBitmap(padded, 0, 0, paint);
                 }
-                tmp.Dispose();
+                padded.Dispose();
                 return result;
             }
             catch (Exception)
@@ -179,15 +179,15 @@ namespace PdfOfficeConvert
                 int padding = 2 * (int)fontsize / 6;
                 int nWidth = (int)rect.Width + padding;
                 int nHeight = (int)rect.Height + padding;
-                SKBitmap map = new SKBitmap(nWidth, nHeight, false);
-                using (SKCanvas canvas = new SKCanvas(map))
+                SKBitmap bitmap = new SKBitmap(nWidth, nHeight, false);
+                using (SKCanvas canvas = new SKCanvas(bitmap))
                 {
                     canvas.Clear(SKColors.Transparent);
                     // Offsetting by the negative bounds Left and Top puts the glyphs at the padded
                     // origin, since MeasureText bounds are relative to the baseline.
                     canvas.DrawText(strtext, -rect.Left + padding / 2, -rect.Top + padding / 2, font, paint);
                 }
-                return map;
+                return bitmap;
             }
         }
 

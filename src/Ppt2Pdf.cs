@@ -32,34 +32,34 @@ namespace PdfOfficeConvert
                     pdfppt.Slides.RemoveAt(pdfppt.Slides.Count - 1);
                 }
                 pdfppt.Slides.Append(ppt.Slides[i]);
-                MemoryStream stream3 = new MemoryStream();
-                pdfppt.SaveToFile(stream3, Spire.Presentation.FileFormat.PDF);
+                MemoryStream slideStream = new MemoryStream();
+                pdfppt.SaveToFile(slideStream, Spire.Presentation.FileFormat.PDF);
                 // Creates a fresh stream over the bytes, starting at position 0, so it can be
                 // loaded later.
-                MemoryStream item = new MemoryStream(stream3.ToArray());
-                stream3.Dispose();
+                MemoryStream item = new MemoryStream(slideStream.ToArray());
+                slideStream.Dispose();
                 vStream.Add(item);
                 JxLog.LogProgress(i + 1, ppt.Slides.Count);
             }
             ppt.Dispose();
             pdfppt.Dispose();
 
-            PdfDocument doc3 = new PdfDocument();
+            PdfDocument pdfDocument = new PdfDocument();
             List<PdfDocument> slides = new List<PdfDocument>();
             for (int j = 0; j < vStream.Count; j++)
             {
-                PdfDocument doc2 = new PdfDocument();
-                doc2.LoadFromStream(vStream[j]);
-                doc3.AppendPage(doc2);
-                slides.Add(doc2);
+                PdfDocument slideDocument = new PdfDocument();
+                slideDocument.LoadFromStream(vStream[j]);
+                pdfDocument.AppendPage(slideDocument);
+                slides.Add(slideDocument);
             }
             if (m_strWaterMark.Length != 0)
             {
-                AddWaterMark(doc3, m_strWaterMark);
+                AddWaterMark(pdfDocument, m_strWaterMark);
             }
-            doc3.SaveToFile(m_strOutput);
+            pdfDocument.SaveToFile(m_strOutput);
             // The per-slide documents are released once the output that takes their pages is saved.
-            doc3.Dispose();
+            pdfDocument.Dispose();
             slides.ForEach(slide => slide.Dispose());
         }
 

@@ -17,9 +17,9 @@ namespace PdfOfficeConvert
             // On macOS, PDF and Word rendering load fonts from the system font folder.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
-                var valuePtr = "/System/Library/Fonts";
-                Spire.Pdf.PdfDocument.LoadCustomFontFolder(valuePtr);
-                Document.SetGlobalCustomFontsFolders(valuePtr);
+                var fontFolder = "/System/Library/Fonts";
+                Spire.Pdf.PdfDocument.LoadCustomFontFolder(fontFolder);
+                Document.SetGlobalCustomFontsFolders(fontFolder);
             }
             Options opts = new Options();
             bool bInit = false;

@@ -20,11 +20,11 @@ namespace PdfOfficeConvert
             JxLog.LogProgress(2, 3);
             PdfDocument doc = new PdfDocument(stream.ToArray());
 
-            PdfDocument document1 = new PdfDocument();
+            PdfDocument pageDocument = new PdfDocument();
             // An empty page list means every page is kept.
             if (m_vPages.Count == 0)
             {
-                document1 = doc;
+                pageDocument = doc;
             }
             else
             {
@@ -32,23 +32,23 @@ namespace PdfOfficeConvert
                 {
                     // Page numbers start at 1. A number outside the rendered document is passed on
                     // as is, so any error from that call reaches Convert's catch.
-                    document1.InsertPage(doc, m_vPages[i] - 1);
+                    pageDocument.InsertPage(doc, m_vPages[i] - 1);
                 }
             }
 
             if (m_strWaterMark.Length != 0)
             {
-                AddWaterMark(document1, m_strWaterMark);
+                AddWaterMark(pageDocument, m_strWaterMark);
             }
             if (Spire.Doc.FileFormat.PDF == format)
             {
-                document1.SaveToFile(m_strOutput, Spire.Pdf.FileFormat.PDF);
+                pageDocument.SaveToFile(m_strOutput, Spire.Pdf.FileFormat.PDF);
             }
             else if (Spire.Doc.FileFormat.Html == format)
             {
-                document1.SaveToFile(m_strOutput, Spire.Pdf.FileFormat.HTML);
+                pageDocument.SaveToFile(m_strOutput, Spire.Pdf.FileFormat.HTML);
             }
-            document1.Dispose();
+            pageDocument.Dispose();
             doc.Dispose();
             JxLog.LogProgress(3, 3);
         }

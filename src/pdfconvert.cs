@@ -228,8 +228,7 @@ namespace PdfOfficeConvert
                         new XlsxLineLayoutOptions(false, true, false));
                 }
                 newdocument.SaveToStream(memoryStream, format);
-                MemoryStream tt = new MemoryStream(memoryStream.ToArray());
-                contentStream.Add(tt);
+                contentStream.Add(new MemoryStream(memoryStream.ToArray()));
                 memoryStream.Dispose();
                 newdocument.Dispose();
                 JxLog.LogProgress(i + 1, pdf.Pages.Count);

@@ -68,16 +68,16 @@ namespace PdfOfficeConvert
         {
             IntPtr imgptr;
             PDFHGetImage(m_hHandle, pageindex, out imgptr, dpi);
-            var structure = Marshal.PtrToStructure<PdfImageH>(imgptr);
+            var image = Marshal.PtrToStructure<PdfImageH>(imgptr);
             using SKBitmap bmp = new SKBitmap();
             // The native pixels are wrapped without copying and read as BGRA with premultiplied
             // alpha, using the native row stride.
-            bmp.InstallPixels(new SKImageInfo(structure.width, structure.height, SKColorType.Bgra8888, SKAlphaType.Premul), structure.data, structure.linesize);
+            bmp.InstallPixels(new SKImageInfo(image.width, image.height, SKColorType.Bgra8888, SKAlphaType.Premul), image.data, image.linesize);
             // The copy must be taken before the native image is freed, because the wrapping bitmap
             // points into that memory.
-            var rtn = bmp.Copy();
+            var copy = bmp.Copy();
             PDFHFreePdfImage(imgptr);
-            return rtn;
+            return copy;
         }
     }
 }
